@@ -3,7 +3,7 @@ namespace PrilaRio.Data {
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("Jalvaro.Cards")]
+    [Table("[Jalvaro.Cards]")]
     public partial class Jalvaro_Cards {
         /// <summary>
         /// ID is the key by convention. CardID is a separate column with no relationship declared.

@@ -3,7 +3,7 @@ namespace PrilaRio.Data {
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("Jalvaro.Cards_Profiles")]
+    [Table("[Jalvaro.Cards.Profiles]")]
     public partial class Jalvaro_Cards_Profiles {
         /// <summary>
         /// Card and profile rows are keyed by the convention-based ID. Tenant_ID and CardID are

@@ -2,7 +2,7 @@ namespace PrilaRio.Data {
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("Jalvaro.MasterGroup")]
+    [Table("[Jalvaro.MasterGroup]")]
     public partial class Jalvaro_MasterGroup {
         /// <summary>
         /// Links a person to a group. No uniqueness is declared on the PersonID and GroupID pair.

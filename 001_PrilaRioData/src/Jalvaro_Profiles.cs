@@ -2,7 +2,7 @@ namespace PrilaRio.Data {
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("Jalvaro.Profiles")]
+    [Table("[Jalvaro.Profiles]")]
     public partial class Jalvaro_Profiles {
         /// <summary>
         /// Maps a group to a profile number and a name of up to 40 characters.

@@ -2,7 +2,7 @@ namespace PrilaRio.Data {
     using System.ComponentModel.DataAnnotations;
     using System.ComponentModel.DataAnnotations.Schema;
 
-    [Table("Jalvaro.Settings")]
+    [Table("[Jalvaro.Settings]")]
     public partial class Jalvaro_Settings {
         /// <summary>
         /// Holds a site code keyed by ID. Nothing here limits the table to a single row.

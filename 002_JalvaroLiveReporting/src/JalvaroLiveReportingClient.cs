@@ -70,7 +70,14 @@ namespace Jalvaro.LiveReporting
         public async Task Stop()
         {
             _cancelToken.Cancel();
-            await _readLoopTask;
+            try
+            {
+                await _readLoopTask;
+            }
+            catch (OperationCanceledException)
+            {
+                // A loop waiting for its next connection attempt ends by cancellation.
+            }
         }
 
         /// <summary>

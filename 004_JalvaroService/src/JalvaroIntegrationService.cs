@@ -13,6 +13,7 @@ using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
 using Topshelf;
+using CardFormat = PrilaRio.DNAFusion.CardFormat;
 
 namespace JalvaroService
 {
@@ -292,6 +293,7 @@ namespace JalvaroService
             OnHandleDeleteCards += HandleDeleteCards;
             OnHandleSyncDatabase += HandleSyncDatabase;
             OnHandleModifyUser += ProcessUser;
+            OnHandleReloadSettings += ProcessReloadSettings;
             // Queues are started before the integrations, so the first comm status change can
             // already be sent out.
             Msmq.StartQueues();
@@ -306,7 +308,7 @@ namespace JalvaroService
                 schIntegration.Manager.CommStatusEventHandler += (sender, args) =>
                 {
                     SmartInspectLogging.SiLogger.LogMessage($"Comm Status: {args.IPAddress}:{args.Port} - {args.CommStatus.ToString()}");
-                    var connected = args.CommStatus == CommStatus.connected;
+                    var connected = args.CommStatus == CommStatus.Connected;
                     // The event address has the form "ID" plus the interface id. For example,
                     // interface 3 reports as "ID3".
                     Msmq.SendEvent(new DnaEvent
@@ -417,6 +419,8 @@ namespace JalvaroService
                 OnHandleSyncDatabase -= HandleSyncDatabase;
             if (OnHandleModifyUser != null)
                 OnHandleModifyUser -= ProcessUser;
+            if (OnHandleReloadSettings != null)
+                OnHandleReloadSettings -= ProcessReloadSettings;
 
             foreach (var schIntegration in _integrations.Values)
             {

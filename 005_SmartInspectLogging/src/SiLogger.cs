@@ -76,6 +76,7 @@ namespace SmartInspectLogging
         {
             switch (logType)
             {
+                case LogType.Debug:
                 case LogType.Message:
                     LogMessage(titleFmt, args);
                     break;
@@ -118,6 +119,7 @@ namespace SmartInspectLogging
         Message,
         Warning,
         Error,
-        Exception
+        Exception,
+        Debug
     }
 }
