@@ -8,6 +8,9 @@ dotnet build tests/JalvaroService.Tests -c Release -nologo -v q
 dotnet build stubs/ElevatorStandIn -c Release -nologo -v q
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
 cd tests/JalvaroService.Tests/bin/Release/net48
+# The service keeps several thread-pool threads blocked in its loops; Mono's pool starts with one
+# thread a core and adds more slowly, which holds up the async reads behind them.
+export MONO_THREADS_PER_CPU=16
 set +e
 mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" JalvaroService.Tests.dll -noshadow -parallel none > ../tests.log 2>&1
 status=$?

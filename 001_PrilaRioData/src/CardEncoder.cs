@@ -106,7 +106,7 @@ namespace PrilaRio.DNAFusion {
         /// </summary>
         public static string EncodeJalvaroCard(ulong keyNumber, ulong facility, CardFormat format) {
             var frame = format.Encode(keyNumber, facility) << (64 - format.BitCount);
-            return (frame | (ulong)format.BitCount).ToString("X16");
+            return (frame | (uint)format.BitCount).ToString("X16");
         }
     }
 }

@@ -26,7 +26,6 @@ namespace JalvaroService.Tests
         /// </summary>
         public TestSite(bool prepared = true)
         {
-            ThreadPool.SetMinThreads(32, 32);
             // What an earlier test's service left unsent at its stop is not this test's.
             while (Msmq.EventsToSend.TryTake(out _) || Msmq.StatusToSend.TryTake(out _))
             {
