@@ -88,7 +88,7 @@ namespace Jalvaro.Integration
       if (cmdMap != null) {
         // Params is turned back into text and re-parsed as the registered type, so the handler
         // gets a fresh typed object.
-        object parms = JsonConvert.DeserializeObject(msg.Params.ToString(), cmdMap.ParamType);
+        object parms = JsonConvert.DeserializeObject(JsonConvert.SerializeObject(msg.Params), cmdMap.ParamType);
         if (cmdMap.Method != null) {
           cmdMap.Method(parms);
           result = true;

@@ -31,6 +31,10 @@ namespace Jalvaro.Integration
     private volatile bool _retryingComm;
     private volatile bool _isConnected;
     /// <summary>
+    /// Set by EndCommunications and cleared by BeginCommunications; the retry loop ends on it.
+    /// </summary>
+    private volatile bool _commEnded;
+    /// <summary>
     /// Id of the last message sent; ReadLoop compares each reply against it.
     /// </summary>
     private volatile int _lastMessageId;
@@ -130,6 +134,7 @@ namespace Jalvaro.Integration
     // Main Entry for the Communication Class to begin the process of connecting and processing messages.
     //
     public async Task<bool> BeginCommunications() {
+      _commEnded = false;
       var connected = await ConnectAsync();
       // The retry loop runs in the background, so the caller gets false at once.
       if (!connected)
@@ -138,6 +143,7 @@ namespace Jalvaro.Integration
     }
 
     public async Task EndCommunications() {
+      _commEnded = true;
       await CancelCommunication();
     }
 
@@ -151,6 +157,8 @@ namespace Jalvaro.Integration
         _retryingComm = true;
         // The first attempt waits the full delay; there is no immediate retry.
         await Task.Delay(TimeSpan.FromSeconds(retrySecs));
+        if (_commEnded)
+          break;
         ConnectionRetryCount++;
         Log($"Connection retry {ConnectionRetryCount}", LogType.Debug);
         isConnected = await ConnectAsync();
@@ -162,7 +170,7 @@ namespace Jalvaro.Integration
           retrySecs = 90;
       } while (!_localCancelSrc.IsCancellationRequested && !isConnected);
 
-      // Also reached when cancellation ends the loop without a connection.
+      // Also reached when cancellation or EndCommunications ends the loop without a connection.
       Log($"Successfully connecting and exiting Retry Loop after {ConnectionRetryCount} trys.", LogType.Debug);
       _retryingComm = false;
     }
@@ -325,8 +333,8 @@ namespace Jalvaro.Integration
             // message would be reported as InvalidId.
             _lastMessageId = schMsg.MessageId;
             _lastXmitMessage = schMsg.ToString();
-            // Keep-alive does not block the queue; its reply still dequeues the head message in
-            // ReadLoop.
+            // Keep-alive does not block the queue, and ReadLoop leaves the queue alone on its
+            // reply.
             _pendingAck = false;
             await ns.WriteAsync(buffer, 0, length, _localCancelSrc.Token);
             await ns.FlushAsync(_localCancelSrc.Token);
@@ -344,6 +352,9 @@ namespace Jalvaro.Integration
       }
       catch (TaskCanceledException) {
         Log("Send Thread canceled", LogType.Debug);
+      }
+      catch (Exception exc) {
+        Log($"Exception in Send Task: {exc.Message}", LogType.Error);
       }
       finally {
         ns.Close();
@@ -365,8 +376,8 @@ namespace Jalvaro.Integration
       try {
         while ((_tcpClient?.Connected ?? false) && !_localCancelSrc.IsCancellationRequested) {
           try {
-            // Reads up to a 6-byte header; fewer bytes can come back, and the message body then
-            // starts early.
+            // Reads up to a 6-byte header; fewer bytes can come back, and the byte-by-byte read
+            // below then goes on from there.
             bytesRead = await ns.ReadAsync(buffer, 0, 6, _localCancelSrc.Token);
             // Zero bytes means the peer closed the connection.
             if (bytesRead == 0) {
@@ -375,7 +386,7 @@ namespace Jalvaro.Integration
               break;
             }
             // Read entire message
-            int buffOffset = 6;
+            int buffOffset = bytesRead;
             bool exceedsBuffer = false;
             do {
               // 4096 bytes is the limit; a longer reply ends the loop and with it the connection.
@@ -436,10 +447,12 @@ namespace Jalvaro.Integration
               }
 
             }
-            // Any reply, even invalid or with the wrong id, removes the head message and frees the
-            // sender for the next one.
-            _outbound.TryDequeue(out _);
-            _pendingAck = false;
+            // Any reply but a keep-alive's, even invalid or with the wrong id, removes the head
+            // message and frees the sender for the next one.
+            if (responseMsg.ResponseType != SchFunctionTypes.ImAliveAck) {
+              _outbound.TryDequeue(out _);
+              _pendingAck = false;
+            }
           }
           catch (TaskCanceledException) {
             Log("Read Task is canceled.", LogType.Debug);

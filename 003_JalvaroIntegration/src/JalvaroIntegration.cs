@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace Jalvaro.Integration
@@ -15,7 +16,7 @@ namespace Jalvaro.Integration
 
         /// <summary>
         /// Incremented by QueueMsg and decremented by TransmitDataEventHandler, which run on
-        /// different threads. volatile does not make ++ or -- atomic.
+        /// different threads, so the pending counters change through Interlocked.
         /// </summary>
         public volatile int PendingAddChange;
         public volatile int PendingDeletes;
@@ -66,11 +67,11 @@ namespace Jalvaro.Integration
             switch (e.MessageFunc)
             {
                 case SchFunctionTypes.ChangeInsertPerson:
-                    PendingAddChange--;
+                    Interlocked.Decrement(ref PendingAddChange);
                     break;
 
                 case SchFunctionTypes.DeletePerson:
-                    PendingDeletes--;
+                    Interlocked.Decrement(ref PendingDeletes);
                     break;
             }
         }
@@ -98,10 +99,10 @@ namespace Jalvaro.Integration
         }
 
         /// <summary>
-        /// async void: the caller cannot await it, and IsRunning becomes true only after
-        /// BeginCommunications completes.
+        /// IsRunning becomes true only after BeginCommunications completes; an exception from it
+        /// ends the returned task.
         /// </summary>
-        public async void Start()
+        public async Task Start()
         {
             await Manager.BeginCommunications();
             IsRunning = true;
@@ -121,10 +122,10 @@ namespace Jalvaro.Integration
                 switch ((SchFunctionTypes)msg.FunctionType)
                 {
                     case SchFunctionTypes.ChangeInsertPerson:
-                        PendingAddChange++;
+                        Interlocked.Increment(ref PendingAddChange);
                         break;
                     case SchFunctionTypes.DeletePerson:
-                        PendingDeletes++;
+                        Interlocked.Increment(ref PendingDeletes);
                         break;
                 }
             }

@@ -37,8 +37,8 @@ namespace Jalvaro.Integration
 
         public static void StartQueues()
         {
-            // The token must exist before the tasks start, because each task body reads
-            // _queueCancelToken directly.
+            // The token must exist before the tasks start, because each task takes its token from
+            // _queueCancelToken.
             _queueCancelToken = new CancellationTokenSource();
 
             _cmdReceiver  = StartCommandReceiverThread();
@@ -57,8 +57,8 @@ namespace Jalvaro.Integration
                     ? "Message queue threads successfully shutdown"
                     : "One ore more message queue threads did not shut down");
 
-                // The token is disposed even if a task did not finish within the wait, so that
-                // task may still be running when the field becomes null.
+                // The token is disposed even if a task did not finish within the wait; each task
+                // keeps its own copy of the token, which still reads as cancelled.
                 _queueCancelToken.Dispose();
                 _queueCancelToken = null;
             }
@@ -107,6 +107,7 @@ namespace Jalvaro.Integration
         /// </summary>
         public static Task StartCommandReceiverThread()
         {
+            var token = _queueCancelToken.Token;
             return Task.Run(() =>
             {
                 MessageQueue queue;
@@ -120,12 +121,10 @@ namespace Jalvaro.Integration
                     else
                     {
                         queue = MessageQueue.Create(JalvaroQueueCmds);
-                        // A newly created queue grants full control to DNAUSERS, or to Everyone if
-                        // that group cannot be assigned.
-                        if (!SetQueuePermissions(queue, "DNAUSERS"))
-                        {
-                            SetQueuePermissions(queue, "Everyone");
-                        }
+                        // A newly created queue grants full control to DNAUSERS. If that group
+                        // cannot be assigned, the queue keeps its default permissions: commands
+                        // are not opened to everyone.
+                        SetQueuePermissions(queue, "DNAUSERS");
                     }
                 }
                 catch (Exception ex)
@@ -138,7 +137,7 @@ namespace Jalvaro.Integration
                 // a second.
                 var rxTimeOut = new TimeSpan(0, 0, 0, 0, 100);
 
-                while (!_queueCancelToken.IsCancellationRequested)
+                while (!token.IsCancellationRequested)
                 {                    
                     try
                     {
@@ -184,7 +183,7 @@ namespace Jalvaro.Integration
 
                 queue.Close();
                 SiLogger.LogMessage("Command receiver queue closed");
-            }, _queueCancelToken.Token);
+            }, token);
         }
 
         /// <summary>
@@ -193,6 +192,7 @@ namespace Jalvaro.Integration
         /// </summary>
         public static Task StartEventSenderThread()
         {
+            var token = _queueCancelToken.Token;
             return Task.Run(() =>
             {
                 MessageQueue queue;
@@ -228,7 +228,7 @@ namespace Jalvaro.Integration
                         DnaEvent dnaEvt = null;
                         // A timeout of -1 waits forever; cancellation comes out as an
                         // OperationCanceledException, which breaks the loop below.
-                        if (EventsToSend.TryTake(out dnaEvt, -1, _queueCancelToken.Token))
+                        if (EventsToSend.TryTake(out dnaEvt, -1, token))
                         {
                             msg.Label = "DNAEvent";
                             // ASCII encoding turns any non-ASCII character in the XML into '?'.
@@ -255,7 +255,7 @@ namespace Jalvaro.Integration
 
                 queue.Close();
                 SiLogger.LogMessage("Event sender queue closed");
-            }, _queueCancelToken.Token);
+            }, token);
         }
 
         /// <summary>
@@ -264,6 +264,7 @@ namespace Jalvaro.Integration
         /// </summary>
         public static Task StartStatusSenderThread()
         {
+            var token = _queueCancelToken.Token;
             return Task.Run(() =>
             {
                 MessageQueue queue;
@@ -295,7 +296,7 @@ namespace Jalvaro.Integration
                     try
                     {
                         DnaStatusMsg status = null;
-                        if (StatusToSend.TryTake(out status, -1, _queueCancelToken.Token))
+                        if (StatusToSend.TryTake(out status, -1, token))
                         {
                             msg.Label = "DNAStatus";
                             var json = JsonConvert.SerializeObject(status, Newtonsoft.Json.Formatting.Indented,
@@ -323,7 +324,7 @@ namespace Jalvaro.Integration
 
                 queue.Close();
                 SiLogger.LogMessage("Status sender queue closed");
-            }, _queueCancelToken.Token);
+            }, token);
         }
 
         /// <summary>

@@ -36,11 +36,13 @@ namespace Jalvaro.Integration
                 case SchFunctionTypes.DeletePersonNack:
                 case SchFunctionTypes.SetZoneAccessNack:
                     // For a NACK, a 2-digit error code sits at index 6. The text runs from index 9
-                    // and drops the final character, the trailing frame byte.
+                    // and drops the final character, the trailing frame byte. A frame with no text
+                    // leaves ErrorMessage null.
                     if (Message.Length > 7)
                     {
                         ErrorCode = Int32.Parse(Message.Substring(6, 2));
-                        ErrorMessage = Message.Substring(9, Message.Length - 10);
+                        if (Message.Length > 9)
+                            ErrorMessage = Message.Substring(9, Message.Length - 10);
                     }
                     break;
             }

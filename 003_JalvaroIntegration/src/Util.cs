@@ -42,6 +42,7 @@ namespace Jalvaro.Integration
                 }
                 catch (Exception)
                 {
+                    userId = 0;
                 }
             }
             return retVal;

@@ -11,7 +11,8 @@ namespace JalvaroService.Tests
     /// <summary>
     /// Plays the elevator system in a test: listens for the service's port protocol and live
     /// reports on free ports of this machine, keeps each frame it receives (function and body,
-    /// without id) and answers it with Reply, which acknowledges by default.
+    /// without id) and answers it with Reply, which acknowledges by default; with Trickle, one
+    /// byte at a time.
     /// </summary>
     internal sealed class FakeElevator : IDisposable
     {
@@ -22,6 +23,7 @@ namespace JalvaroService.Tests
 
         public readonly ConcurrentQueue<string> Frames = new ConcurrentQueue<string>();
         public Func<string, string> Reply = Acknowledge;
+        public bool Trickle;
         public int Connections;
 
         public FakeElevator()
@@ -76,7 +78,11 @@ namespace JalvaroService.Tests
                         if (reply != null)
                         {
                             var bytes = Encoding.UTF8.GetBytes("\x02" + reply + "\x03");
-                            stream.Write(bytes, 0, bytes.Length);
+                            for (var sent = 0; sent < bytes.Length; sent += Trickle ? 1 : bytes.Length)
+                            {
+                                stream.Write(bytes, sent, Trickle ? 1 : bytes.Length);
+                                Thread.Sleep(Trickle ? 20 : 0);
+                            }
                         }
                     }
                 }

@@ -2,7 +2,11 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using Jalvaro.Integration;
+using Jalvaro.Integration.Commands;
 using PrilaRio.DNAFusion;
+using SmartInspectLogging;
 using Xunit;
 
 namespace JalvaroService.Tests
@@ -119,6 +123,58 @@ namespace JalvaroService.Tests
                 Assert.Contains(site.Messages("oo.dnafusion.event"), e => e.Contains("<CardNumber>12345</CardNumber>"));
                 var events = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PrilaRio, Inc\Jalvaro\Log Files", $"events{DateTime.Today:MMdd}.log");
                 Assert.Contains(tid, File.ReadAllText(events));
+            }
+        }
+
+        [Fact]
+        public void CommandBuiltInCodeReachesItsHandler()
+        {
+            uint key = 0;
+            CommandDispatcher.RegisterType<AddChangeCard>(typeof(AddChangeCard).FullName, card => key = card.Key);
+
+            Assert.True(CommandDispatcher.HandleCommand(new CmdMessage { Params = new AddChangeCard { Site = 1, Key = 1000 } }));
+            Assert.Equal(1000u, key);
+        }
+
+        [Fact]
+        public void StatusSenderStillSendingAtShutdownEnds()
+        {
+            using (var site = new TestSite(prepared: false))
+            {
+                var closed = false;
+                LogMessageHandler handler = (sender, e) => closed |= e.Message == "Status sender queue closed";
+                SiLogger.OnLogMessage += handler;
+                var slow = new SlowParam();
+                var status = new DnaStatusMsg();
+                status.Params.Add(slow);
+                Msmq.StartQueues();
+                Msmq.SendStatus(status);
+                slow.Entered.Wait(TimeSpan.FromSeconds(20));
+                Msmq.Shutdown();
+                slow.Release.Set();
+
+                TestSite.WaitFor(() => closed, "the status sender to end");
+                SiLogger.OnLogMessage -= handler;
+                Assert.Single(site.Messages("oo.jalvaro.status"));
+            }
+        }
+
+        /// <summary>
+        /// Holds the status sender in the middle of a message until released.
+        /// </summary>
+        private class SlowParam : ParamClass
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim();
+            public readonly ManualResetEventSlim Release = new ManualResetEventSlim();
+
+            public int Slow
+            {
+                get
+                {
+                    Entered.Set();
+                    Release.Wait();
+                    return 0;
+                }
             }
         }
     }
