@@ -49,12 +49,13 @@ namespace Jalvaro.LiveReporting
         }
 
         /// <summary>
-        /// Does nothing while Connected is true. Otherwise it starts ReadLoop on the thread pool
-        /// and returns at once, without waiting for the first connection.
+        /// Does nothing while ReadLoop runs, connected or waiting to retry. Otherwise it starts
+        /// ReadLoop on the thread pool and returns at once, without waiting for the first
+        /// connection.
         /// </summary>
         public async Task Start()
         {
-            if (!Connected)
+            if (_readLoopTask == null || _readLoopTask.IsCompleted)
             {
                 IPEndPoint ep = new IPEndPoint(IPAddress.Parse(_ipAddress), _portNo);
                 _cancelToken = new CancellationTokenSource();
@@ -194,17 +195,22 @@ namespace Jalvaro.LiveReporting
                                     // transaction element, and keeps reading until the root's
                                     // closing tag text appears.
                                     MessageState state = MessageState.WaitingForMessage;
+                                    Decoder utf8 = Encoding.UTF8.GetDecoder();
+                                    char[] chars = new char[2];
+                                    int count;
                                     while (client.Connected && !token.IsCancellationRequested)
                                     {
                                         if (stream.DataAvailable)
                                         {
                                             int data = stream.ReadByte();
 
-                                            if (!token.IsCancellationRequested)
+                                            // A character of several UTF-8 bytes is taken once its
+                                            // last byte has come.
+                                            if (!token.IsCancellationRequested && (count = utf8.GetChars(new[] { (byte)data }, 0, 1, chars, 0)) > 0)
                                             {
-                                                char ch = Convert.ToChar(data);
+                                                char ch = chars[0];
 
-                                                str.Append(ch);
+                                                str.Append(chars, 0, count);
 
                                                 switch (state)
                                                 {

@@ -272,6 +272,7 @@ namespace Jalvaro.LiveReporting
                 var str = _evtNode.Attributes["date"].Value + " " + _evtNode.Attributes["time"].Value;
                 if (!DateTime.TryParse(str, null, DateTimeStyles.AssumeLocal, out dt))
                 {
+                    dt = DateTime.Now;
                     if (_logger != null) {
                         _logger($"Error parsing date: {str}");
                     }

@@ -53,7 +53,7 @@ namespace Jalvaro.LiveReporting
         /// </summary>
         public static XmlText AddSubElement(XmlDocument xmlDoc, XmlNode parentNode, string name, DateTime value)
         {
-            return AddSubElement(xmlDoc, parentNode, name, value.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss"));
+            return AddSubElement(xmlDoc, parentNode, name, value.ToLocalTime().ToString("MM/dd/yyyy HH:mm:ss", CultureInfo.InvariantCulture));
         }
 
         public static XmlText AddSubElement(XmlDocument xmlDoc, XmlNode parentNode, string name, bool value)
@@ -139,9 +139,10 @@ namespace Jalvaro.LiveReporting
             XmlNode node = parentNode.SelectSingleNode(pathName);
             if (node != null)
             {
-                // The parsed value is converted to local time. Text that cannot be parsed throws
-                // instead of returning the default.
-                return Convert.ToDateTime(node.InnerText).ToLocalTime();
+                // Text without a zone is local time, as AddSubElement writes it; text with one is
+                // converted to local time. Text that cannot be parsed throws instead of returning
+                // the default.
+                return DateTime.Parse(node.InnerText, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal).ToLocalTime();
             }
 
             return defaultValue;
