@@ -51,8 +51,9 @@ namespace JalvaroService
         private Task _mutexTask;
         private Task _logWriterTask;
         /// <summary>
-        /// Comm responses from different interfaces can arrive on different threads, so appends to
-        /// the shared Error.log are serialized through this lock.
+        /// Comm responses and live reports from different interfaces can arrive on different
+        /// threads, so appends to the shared Error.log and events files are serialized through
+        /// this lock.
         /// </summary>
         private readonly object _errorLogLock = new object();
         #endregion
@@ -378,9 +379,12 @@ namespace JalvaroService
                 // Events go into one file per calendar day, named by month and day. For example, 5
                 // March writes to events0305.log. The year is not part of the name, so the same
                 // file is appended to again a year later.
-                using (StreamWriter sw = File.AppendText(Path.Combine(LogPath(), $"events{DateTime.Today:MMdd}.log")))
+                lock (_errorLogLock)
                 {
-                    sw.WriteLine($"{DateTime.Now:MM-dd-yyyy HH:mm:ss} {e.Xml}");
+                    using (StreamWriter sw = File.AppendText(Path.Combine(LogPath(), $"events{DateTime.Today:MMdd}.log")))
+                    {
+                        sw.WriteLine($"{DateTime.Now:MM-dd-yyyy HH:mm:ss} {e.Xml}");
+                    }
                 }
             }
 

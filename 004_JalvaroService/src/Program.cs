@@ -12,7 +12,7 @@ namespace JalvaroService
                 {
                     s.ConstructUsing(name => new JalvaroIntegrationService());
                     s.WhenStarted(tc => tc.Start());        
-                    s.WhenStopped(async tc => await tc.Stop()); 
+                    s.WhenStopped(tc => tc.Stop().Wait()); 
                 });
                 // Installing prompts for the account the service runs under.
                 x.RunAsPrompt();

@@ -4,7 +4,6 @@
 // or without a terminal) and stops it. Installing it as a Windows service
 // needs the Windows service manager, which is not rebuilt.
 using System;
-using System.Threading.Tasks;
 using Mono.Unix;
 using Mono.Unix.Native;
 
@@ -58,13 +57,13 @@ namespace Topshelf
     {
         private Func<string, T> _construct;
         private Action<T> _start;
-        private Func<T, Task> _stop;
+        private Action<T> _stop;
 
         public void ConstructUsing(Func<string, T> construct) => _construct = construct;
 
         public void WhenStarted(Action<T> start) => _start = start;
 
-        public void WhenStopped(Func<T, Task> stop) => _stop = stop;
+        public void WhenStopped(Action<T> stop) => _stop = stop;
 
         internal void Run(string serviceName)
         {
@@ -74,7 +73,7 @@ namespace Topshelf
             Console.WriteLine($"The {serviceName} service is now running, press Control+C to exit.");
             interrupt.WaitOne();
             Console.WriteLine($"Stopping the {serviceName} service.");
-            _stop(service).Wait();
+            _stop(service);
         }
     }
 }
