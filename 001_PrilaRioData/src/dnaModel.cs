@@ -25,6 +25,7 @@ namespace PrilaRio.Data {
         /// </summary>
         public dnaModel(string connectionstring)
             : base(connectionstring) {
+            Database.SetInitializer<dnaModel>(null);
         }
     
         public virtual DbSet<AccessLevelGroup> AccessLevelGroups { get; set; }
