@@ -7,7 +7,7 @@
 # in its loops, and Mono's pool starts with one thread a core and adds more slowly.
 set -eu
 here=$(cd "$(dirname "$0")" && pwd)
-dotnet build "$here/004_JalvaroService" -c Release -nologo -v q
+dotnet build "$here/JalvaroService" -c Release -nologo -v q
 dotnet build "$here/stubs/ElevatorStandIn" -c Release -nologo -v q
 mkdir -p "$here/run"
 cd "$here/run"
@@ -15,4 +15,4 @@ cd "$here/run"
 exec 3<> elevator-reports
 mono "$here/stubs/ElevatorStandIn/bin/Release/net48/ElevatorStandIn.exe" "$@" <&3 &
 trap 'kill $! 2> /dev/null || true' EXIT
-MONO_THREADS_PER_CPU=16 DNAFUSION_SEED="$here/stubs/sample-data.sql" mono "$here/004_JalvaroService/bin/Release/net48/JalvaroService.exe"
+MONO_THREADS_PER_CPU=16 DNAFUSION_SEED="$here/stubs/sample-data.sql" mono "$here/JalvaroService/bin/Release/net48/JalvaroService.exe"

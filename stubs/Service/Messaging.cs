@@ -1,5 +1,5 @@
 // Stand-in for MSMQ (System.Messaging), which can't run here. It has only the members that
-// 003_JalvaroIntegration/src/Msmq.cs calls. A queue is a folder named after the last part of its
+// Jalvaro.Integration/Msmq.cs calls. A queue is a folder named after the last part of its
 // path, under the folder that JALVARO_QUEUES names (default: "queues" in the working folder); a
 // message is a file holding its body, taken oldest first. Send writes a hidden file and then
 // renames it, so a reader never sees half of one; whoever drops a command in by hand does the same.

@@ -1,5 +1,5 @@
 // Stand-in for Gurock SmartInspect, which no package registry here serves. It has only the members
-// that 005_SmartInspectLogging/src/SiLogger.cs calls: each entry goes to the file that the
+// that SmartInspectLogging/SiLogger.cs calls: each entry goes to the file that the
 // file(filename="...") part of Connections names, and to standard output in place of the
 // pipe(...) live viewer. Nothing is written while Enabled is false or below Level.
 using System;

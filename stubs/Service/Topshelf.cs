@@ -1,5 +1,5 @@
 // Stand-in for Topshelf, which no package registry here serves. It has only the members that
-// 004_JalvaroService/src/Program.cs calls, and runs the service in the console: it builds the
+// JalvaroService/Program.cs calls, and runs the service in the console: it builds the
 // service, starts it, waits for Ctrl+C (SIGINT, caught through Mono.Posix, so that it works with
 // or without a terminal) and stops it. Installing it as a Windows service
 // needs the Windows service manager, which is not rebuilt.
