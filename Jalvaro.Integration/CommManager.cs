@@ -94,13 +94,13 @@ namespace Jalvaro.Integration
       IsConnected = false;
     }
 
-    public void LoadSettings(int interfacdId) {
+    public void LoadSettings(int interfaceId) {
       using (var dnaDb = Dna.DNAFusionDB()) {
         var oldIpAddress = IpAddress;
         var oldIpPort = IpPort;
         IpAddress = "127.0.0.1"; //Default
         IpPort = 4040;
-        var commSettings = dnaDb.Jalvaro_Settings.FirstOrDefault(r => r.InterfaceID == interfacdId);
+        var commSettings = dnaDb.Jalvaro_Settings.FirstOrDefault(r => r.InterfaceID == interfaceId);
         if (commSettings != null) {
           if (commSettings.IPAddress != null)
             IpAddress = commSettings.IPAddress;
@@ -128,7 +128,7 @@ namespace Jalvaro.Integration
     ~CommManager() {
     }
 
-    #region Pubic API
+    #region Public API
 
     //
     // Main Entry for the Communication Class to begin the process of connecting and processing messages.
@@ -283,10 +283,9 @@ namespace Jalvaro.Integration
                 _pendingAck = true;
                 _lastTransmit = DateTime.Now;
                 byte[] buffer = schMsg.ToByteArray();
-                int length = buffer.Length;
                 _lastMessageId = schMsg.MessageId;
                 _lastXmitMessage = schMsg.ToString();
-                await ns.WriteAsync(buffer, 0, length, _localCancelSrc.Token);
+                await ns.WriteAsync(buffer, 0, buffer.Length, _localCancelSrc.Token);
                 await ns.FlushAsync(_localCancelSrc.Token);
                 TransmitDataEventHandler?.Invoke(this, new TransmitDataArgs()
                 {
@@ -325,10 +324,9 @@ namespace Jalvaro.Integration
           if (!_pendingAck && ((DateTime.Now - _lastTransmit).TotalSeconds > AliveTimeSeconds) && !_cancellingComm) {
             // Let's send a keep alive message.
             Log($"Sending I'm Alive message due to no activity in the last {AliveTimeSeconds} seconds.", LogType.Debug);
-            JalvaroMessage schMsg = new JalvaroMessage(Jalvaro.Integration.SchFunctionTypes.ImAlive, "");
+            JalvaroMessage schMsg = new JalvaroMessage(SchFunctionTypes.ImAlive, "");
             _lastTransmit = DateTime.Now;
             byte[] buffer = schMsg.ToByteArray();
-            int length = buffer.Length;
             // The keep-alive id becomes the expected reply id, so a reply still due for an earlier
             // message would be reported as InvalidId.
             _lastMessageId = schMsg.MessageId;
@@ -336,7 +334,7 @@ namespace Jalvaro.Integration
             // Keep-alive does not block the queue, and ReadLoop leaves the queue alone on its
             // reply.
             _pendingAck = false;
-            await ns.WriteAsync(buffer, 0, length, _localCancelSrc.Token);
+            await ns.WriteAsync(buffer, 0, buffer.Length, _localCancelSrc.Token);
             await ns.FlushAsync(_localCancelSrc.Token);
             TransmitDataEventHandler?.Invoke(this, new TransmitDataArgs()
             {
