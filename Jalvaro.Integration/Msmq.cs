@@ -5,7 +5,6 @@ using System.Messaging;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Xml;
 using Newtonsoft.Json;
 using PrilaRio.DNAFusion;
 using SmartInspectLogging;
@@ -232,7 +231,7 @@ namespace Jalvaro.Integration
                         {
                             msg.Label = "DNAEvent";
                             // ASCII encoding turns any non-ASCII character in the XML into '?'.
-                            msg.BodyStream = new MemoryStream(Encoding.ASCII.GetBytes(dnaEvt.AsXml((XmlDocument)null)));
+                            msg.BodyStream = new MemoryStream(Encoding.ASCII.GetBytes(dnaEvt.AsXml(null)));
                             queue.Send(msg);
                         }
                         else
@@ -330,11 +329,11 @@ namespace Jalvaro.Integration
         /// <summary>
         /// Returns false instead of throwing, so the caller can try a fallback group.
         /// </summary>
-        private static bool SetQueuePermissions(MessageQueue result, string user)
+        private static bool SetQueuePermissions(MessageQueue queue, string user)
         {
             try
             {
-                result.SetPermissions(user, MessageQueueAccessRights.FullControl, AccessControlEntryType.Allow);
+                queue.SetPermissions(user, MessageQueueAccessRights.FullControl, AccessControlEntryType.Allow);
                 return true;
             }
             catch (Exception ex)
