@@ -23,11 +23,11 @@ namespace SmartInspectLogging
         private static void SetupSi()
         {
             var BasePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"Example Vendor\Jalvaro");
-            // CreateDirectory also creates missing parents, so line 28 would succeed on its own.
+            // CreateDirectory creates missing parents too, so the Log Files one would do on its own.
             if (!Directory.Exists(BasePath)) { Directory.CreateDirectory(BasePath); }
-            var LogFileSettings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"Example Vendor\Jalvaro\Log Files");
-            if (!Directory.Exists(LogFileSettings)) { Directory.CreateDirectory(LogFileSettings); }
-            var logFilePath = Path.Combine(LogFileSettings, "Jalvaro.sil");
+            var LogFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"Example Vendor\Jalvaro\Log Files");
+            if (!Directory.Exists(LogFolder)) { Directory.CreateDirectory(LogFolder); }
+            var logFilePath = Path.Combine(LogFolder, "Jalvaro.sil");
             Si.AppName = "Jalvaro";
             // Daily rotation keeps at most 25 files. keepopen=false opens the file per write, and
             // flushon=error forces a flush when an error is logged.
