@@ -123,7 +123,7 @@ namespace Jalvaro.LiveReporting
                             EventIndex = 1970,
                             EventTime = DateTime.Now,
                             HardwareDescription = "Jalvaro Live Reporting Integration",
-                            Source = 14,
+                            Source = SourceType.hosEXTERNAL,
                             SourceName = "JALVARO",
                             Description = "Jalvaro Live Reporting COMM Status"
                         };
@@ -160,7 +160,7 @@ namespace Jalvaro.LiveReporting
                                     EventIndex = 1971,
                                     EventTime = DateTime.Now,
                                     HardwareDescription = "Jalvaro Live Reporting Integration",
-                                    Source = 14,
+                                    Source = SourceType.hosEXTERNAL,
                                     SourceName = "JALVARO",
                                     Description = "Jalvaro Live Reporting COMM Status"
                                 };
